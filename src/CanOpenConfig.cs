@@ -42,7 +42,7 @@ namespace Obtanix.Automation
         public void ConfigureNetwork(INetwork network)
         {
             // The cast throws InvalidCastException unless the network is a CAN network.
-            var properties = (CanNetwork.NetworkProperties)network.Properties;
+            var properties = (Obtanix.Can.CanNetwork.NetworkProperties)network.Properties;
 
             properties.BaudRate = _baudRate;
             // Replaces the current protocol with CANopen, using the timeout given.

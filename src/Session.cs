@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Windows.Forms;
 using Obtanix.DataAccess;
 using Obtanix.Sid;
-using Obtanix.ToolKit.Wizard.DeviceBuilder;
 
 namespace Obtanix.Automation
 {

@@ -12,16 +12,10 @@ using Obtanix.SidBuilder;
 using Obtanix.Sid.Descriptors;
 using Obtanix.DataAccess;
 using Obtanix.Xcp;
-using Obtanix.Canlink;
-using Obtanix.ServlinkSerial;
 using Obtanix.Tcp;
-using Obtanix.ToolKit.Download;
-using Obtanix.ToolKit.EventServices;
 using Obtanix.ToolKit.Tool;
 using Obtanix.ToolKit.ToolSpecification;
 using System.Xml;
-using Obtanix.SidBuilder.ObjectFile;
-using Obtanix.Sid.EventLog;
 using Obtanix.ToolKit.SidSelection;
 using Obtanix.Servlink;
 using Obtanix.Settings;
@@ -303,7 +297,7 @@ namespace Obtanix.Automation
         /// <param name="sidFilePath">The absolute path to the SID file that will be used to
         /// determine what parameters are available for reading and writing.</param>
         /// <returns>the Object model that was created</returns>
-        public static Obtanix.Settings.Settings CreateSettings(string sidSpecification, string sidFilePath)
+        public static Obtanix.Automation.Settings CreateSettings(string sidSpecification, string sidFilePath)
         {
             // An empty group list yields a settings model with no groups selected.
             return CreateSettings(sidSpecification, sidFilePath, new string[0]);
@@ -324,7 +318,7 @@ namespace Obtanix.Automation
         /// are to be read and written
         /// </param>
         /// <returns>the Object model that was created</returns>
-        public static Obtanix.Settings.Settings CreateSettings(
+        public static Obtanix.Automation.Settings CreateSettings(
             string sidSpecification, string sidFilePath, string[] settingsGroupNames)
         {
             ISidDocumentProvider provider = GetSidDocumentProvider(sidFilePath);
@@ -355,7 +349,7 @@ namespace Obtanix.Automation
                 }
             }
 
-            return new Obtanix.Settings.Settings(documents[0], groupDescriptors);
+            return new Obtanix.Automation.Settings(documents[0], groupDescriptors);
         }
 
         /// <summary>
@@ -373,7 +367,7 @@ namespace Obtanix.Automation
                 using (SidDocument sidDocument = new SidDocument(sidFilePath))
                 {
                     // The settings object is opened only as a test and disposed at once.
-                    using (new Obtanix.Settings.Settings(settingsFilePath, sidDocument)) { return true; }
+                    using (new Obtanix.Automation.Settings(settingsFilePath, sidDocument)) { return true; }
                 }
             }
             catch (Exception e)
@@ -389,11 +383,11 @@ namespace Obtanix.Automation
         /// <param name="settingsFilePath">absolute path to the settings file</param>
         /// <param name="sidFilePath">absolute path to the SID file</param>
         /// <returns>a model describing a settings file</returns>
-        public static Obtanix.Settings.Settings OpenSettings(string settingsFilePath, string sidFilePath)
+        public static Obtanix.Automation.Settings OpenSettings(string settingsFilePath, string sidFilePath)
         {
             // The SidDocument is created here and passed to the settings model, and it is not
             // disposed in this method.
-            return new Obtanix.Settings.Settings(settingsFilePath, new SidDocument(sidFilePath));
+            return new Obtanix.Automation.Settings(settingsFilePath, new SidDocument(sidFilePath));
         }
         #endregion
 

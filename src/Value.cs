@@ -377,12 +377,22 @@ namespace Obtanix.Automation
 
         public void RemoveSetting(ParameterName name)
         {
-            throw new NotImplementedException();
+            _basicParameters.Remove(name);
+            _arrayParameters.Remove(name);
+            _lookupTableParameters.Remove(name);
         }
 
         public IParameter GetIParameter(ParameterName paramName)
         {
-            throw new NotImplementedException();
+            if (_basicParameters.ContainsKey(paramName))
+            {
+                return _basicParameters[paramName];
+            }
+            if (_arrayParameters.ContainsKey(paramName))
+            {
+                return _arrayParameters[paramName];
+            }
+            return GetTableParameter(paramName);
         }
 
         public void AssociateWith(ISidDocument sidDocument)

@@ -44,7 +44,7 @@ namespace Obtanix.Automation
         public void ConfigureNetwork(INetwork network)
         {
             // The cast throws unless the network is a CAN network.
-            var properties = (CanNetwork.NetworkProperties)network.Properties;
+            var properties = (Obtanix.Can.CanNetwork.NetworkProperties)network.Properties;
 
             properties.BaudRate = _baudRate;
 

@@ -1,0 +1,16 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace Obtanix.Automation.Logging
+{
+    /// <summary>
+    /// Writes the library's trace lines to the log stream that Tasks.StartTraceLog opens.
+    /// </summary>
+    internal class ToolKitDiagnosticTraceListner : TextWriterTraceListener
+    {
+        internal ToolKitDiagnosticTraceListner(Stream logStream)
+            : base(logStream)
+        {
+        }
+    }
+}
