@@ -1,30 +1,82 @@
 using System;
+using System.Globalization;
 using Xunit;
 
 namespace Obtanix.Automation.Tests
 {
-    public class SessionTests
+    public class SessionTests : IDisposable
     {
+        private readonly IpNetwork _network;
+        private readonly Session _session;
+
         public SessionTests()
         {
             TestBench.Use();
+            _network = Tasks.CreateIpNetwork();
+            _session = _network.CreateServlinkTcpSession("localhost", TestBench.Data("Pump.sid"), "service", 2);
+        }
+
+        public void Dispose()
+        {
+            _session.Close();
+            _network.Dispose();
         }
 
         [Fact]
         public void ReadValuesGivesPlainDerivedBitFieldEnumeratedAndReadOnlyValues()
         {
-            using (IpNetwork network = Tasks.CreateIpNetwork())
-            using (Session session = network.CreateServlinkTcpSession("localhost", TestBench.Data("Pump.sid"), "service", 2))
-            {
-                Value[] values = session.ReadValues(new[] { "Gain", "GainPercent", "Running", "Mode", "Serial", "Nope" });
+            Value[] values = _session.ReadValues(new[] { "Gain", "GainPercent", "Running", "Mode", "Serial", "Nope" });
 
-                Assert.Equal(2.5f, values[0].Data);
-                Assert.Equal(250f, values[1].Data);
-                Assert.Equal(true, values[2].Data);
-                Assert.Equal("Manual", values[3].Data);
-                Assert.Equal("SN-1", values[4].Data);
-                Assert.Equal("Parameter cannot be found or is not a supported type.", values[5].ErrorMessage);
-            }
+            Assert.Equal(2.5f, values[0].Data);
+            Assert.Equal(250f, values[1].Data);
+            Assert.Equal(true, values[2].Data);
+            Assert.Equal("Manual", values[3].Data);
+            Assert.Equal("SN-1", values[4].Data);
+            Assert.Equal("Parameter cannot be found or is not a supported type.", values[5].ErrorMessage);
+        }
+
+        [Fact]
+        public void WrittenValuesAreReadBackInTheSessionCulture()
+        {
+            _session.Culture = new CultureInfo("de-DE");
+            Assert.Equal(new[] { "", "" }, _session.WriteValues(new[] { "Gain", "Mode" }, new[] { "3,5", "Auto" }));
+            Assert.Equal(new[] { "" }, _session.WriteValues(new[] { "Steps" }, new object[] { 42 }));
+
+            Value[] values = _session.ReadValues(new[] { "Gain", "GainPercent", "Mode", "Steps" });
+            Assert.Equal(new object[] { 3.5f, 350f, "Auto", (short)42 }, Array.ConvertAll(values, v => (object)v.Data));
+        }
+
+        [Fact]
+        public void DerivedValuesAreWrittenThroughTheirBase()
+        {
+            Assert.Equal(new[] { "" }, _session.WriteValues(new[] { "GainPercent" }, new[] { "420" }));
+            Assert.Equal(4.2f, _session.ReadValues(new[] { "Gain" })[0].Data);
+
+            // A derived value its own type refuses leaves its base as it was.
+            Assert.Equal("Value 3.5 is not valid for StepsTenths.",
+                _session.WriteValues(new[] { "StepsTenths" }, new[] { "3.5" })[0]);
+            Assert.Equal((short)3, _session.ReadValues(new[] { "Steps" })[0].Data);
+        }
+
+        [Fact]
+        public void WritesAreRefusedNameByName()
+        {
+            string[] errors = _session.WriteValues(new[] { "Status", "Running", "Gain", "Nope", "Steps" },
+                new[] { "1", "True", "50", "1", "7" });
+
+            Assert.Equal(new[] { "Parameter is read-only.", "Writing composite datatypes not supported.", "Failure writing Gain",
+                "Parameter cannot be found or is not a supported type.", "" }, errors);
+            Assert.Equal(new object[] { 2.5f, (short)7 }, Array.ConvertAll(_session.ReadValues(new[] { "Gain", "Steps" }), v => (object)v.Data));
+        }
+
+        [Fact]
+        public void ClosedSessionRefusesEveryCall()
+        {
+            Assert.Equal("5501-1001", _session.ApplicationIdentifier);
+            _session.Close();
+
+            Assert.Throws<ObjectDisposedException>(() => _session.ReadValues(new[] { "Gain" }));
+            Assert.Throws<ObjectDisposedException>(() => _session.ApplicationIdentifier);
         }
     }
 }
