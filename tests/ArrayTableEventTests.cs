@@ -3,24 +3,8 @@ using Xunit;
 
 namespace Obtanix.Automation.Tests
 {
-    public class ArrayTableEventTests : IDisposable
+    public class ArrayTableEventTests : ConnectedTest
     {
-        private readonly IpNetwork _network;
-        private readonly Session _session;
-
-        public ArrayTableEventTests()
-        {
-            TestBench.Use();
-            _network = Tasks.CreateIpNetwork();
-            _session = _network.CreateServlinkTcpSession("localhost", TestBench.Data("Pump.sid"), "service", 2);
-        }
-
-        public void Dispose()
-        {
-            _session.Close();
-            _network.Dispose();
-        }
-
         [Fact]
         public void ArraysAreReadAndWritten()
         {

@@ -4,24 +4,8 @@ using Xunit;
 
 namespace Obtanix.Automation.Tests
 {
-    public class SessionTests : IDisposable
+    public class SessionTests : ConnectedTest
     {
-        private readonly IpNetwork _network;
-        private readonly Session _session;
-
-        public SessionTests()
-        {
-            TestBench.Use();
-            _network = Tasks.CreateIpNetwork();
-            _session = _network.CreateServlinkTcpSession("localhost", TestBench.Data("Pump.sid"), "service", 2);
-        }
-
-        public void Dispose()
-        {
-            _session.Close();
-            _network.Dispose();
-        }
-
         [Fact]
         public void ReadValuesGivesPlainDerivedBitFieldEnumeratedAndReadOnlyValues()
         {

@@ -26,3 +26,26 @@ namespace Obtanix.Automation.Tests
         }
     }
 }
+
+namespace Obtanix.Automation.Tests
+{
+    /// <summary>A test against a Servlink TCP/IP session with the first bench device.</summary>
+    public abstract class ConnectedTest : IDisposable
+    {
+        protected readonly IpNetwork _network;
+        protected readonly Session _session;
+
+        protected ConnectedTest()
+        {
+            TestBench.Use();
+            _network = Tasks.CreateIpNetwork();
+            _session = _network.CreateServlinkTcpSession("localhost", TestBench.Data("Pump.sid"), "service", 2);
+        }
+
+        public void Dispose()
+        {
+            _session.Close();
+            _network.Dispose();
+        }
+    }
+}
