@@ -209,15 +209,15 @@ namespace Obtanix.Automation
 
                     if (!found)
                     {
-                        // Abort signals finished and disposes, but the loop goes on and the save
-                        // is still continued below.
+                        // Abort signals finished and disposes, so the save is not continued.
                         Abort(new Exception("Invalid group name: " + name));
+                        return;
                     }
                 }
             }
 
             // The save waits here until groups are supplied, so this call must be made on every
-            // path, even an empty one.
+            // path that does not abort, even an empty one.
             _saveProcedure.ContinueSaveWithGroups(groupDescriptors);
         }
 

@@ -126,7 +126,7 @@ namespace Obtanix.Automation
             // Every requested name must match a group name exactly, with ordinal and
             // case-sensitive comparison. The first unknown name aborts the whole save, and a name
             // given twice selects that group twice.
-            foreach (string settingsGroupName in _settingsGroupNames)
+            foreach (string settingsGroupName in _settingsGroupNames ?? new string[0])
             {
             	groupFoundFlag = false;
                 foreach (GroupDescriptor groupDescriptor in parameterDocument.SidDocument.GroupDescriptors.Values)
