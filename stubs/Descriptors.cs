@@ -80,9 +80,9 @@ namespace Obtanix.Sid.Descriptors
     /// A SID data type: Bool, Int8, Int16, Int32, UInt8, UInt16, UInt32, Float32, String or Enum,
     /// with an optional range; Length is the element count of an array type (0 for a scalar).
     /// </summary>
-    public class DataTypeDescriptor : IBasicDataTypeDescriptor, IArrayDescriptor
+    internal class DataTypeDescriptor : IBasicDataTypeDescriptor, IArrayDescriptor
     {
-        public DataTypeDescriptor(string type, string[] values, double? min, double? max, int length)
+        internal DataTypeDescriptor(string type, string[] values, double? min, double? max, int length)
         {
             Type = type;
             Values = values ?? new string[0];
@@ -91,14 +91,14 @@ namespace Obtanix.Sid.Descriptors
             Length = length;
         }
 
-        public string Type { get; private set; }
-        public string[] Values { get; private set; }
-        public double? Min { get; private set; }
-        public double? Max { get; private set; }
-        public int Length { get; private set; }
+        internal string Type { get; private set; }
+        internal string[] Values { get; private set; }
+        internal double? Min { get; private set; }
+        internal double? Max { get; private set; }
+        internal int Length { get; private set; }
 
         /// <summary>Parses text in the value's culture; throws FormatException when it does not fit the type.</summary>
-        public IConvertible Parse(TextValue value)
+        internal IConvertible Parse(TextValue value)
         {
             string text = value.Text;
             CultureInfo culture = value.Culture ?? CultureInfo.InvariantCulture;
@@ -133,14 +133,14 @@ namespace Obtanix.Sid.Descriptors
         }
 
         /// <summary>The value as invariant text, the form that files and the bench keep.</summary>
-        public TextValue Normalize(TextValue value)
+        internal TextValue Normalize(TextValue value)
         {
             IConvertible primitive = Parse(value);
             return new TextValue(primitive is float ? ((float)primitive).ToString("R", CultureInfo.InvariantCulture)
                                                     : Convert.ToString(primitive, CultureInfo.InvariantCulture));
         }
 
-        public bool IsInRange(TextValue value)
+        internal bool IsInRange(TextValue value)
         {
             IConvertible primitive = Parse(value);
             if (primitive is string || primitive is bool) return true;
@@ -148,7 +148,7 @@ namespace Obtanix.Sid.Descriptors
             return (!Min.HasValue || number >= Min.Value) && (!Max.HasValue || number <= Max.Value);
         }
 
-        public bool IsValid(TextValue value)
+        internal bool IsValid(TextValue value)
         {
             try
             {
@@ -209,9 +209,9 @@ namespace Obtanix.Sid.Descriptors
     }
 
     /// <summary>A single bit of a base parameter, read as a Bool.</summary>
-    public class BitFieldDataTypeDescriptor : DataTypeDescriptor, IBitFieldDataTypeDescriptor
+    internal class BitFieldDataTypeDescriptor : DataTypeDescriptor, IBitFieldDataTypeDescriptor
     {
-        public BitFieldDataTypeDescriptor(ParameterName baseParameterName, int bit)
+        internal BitFieldDataTypeDescriptor(ParameterName baseParameterName, int bit)
             : base("Bool", null, null, null, 0)
         {
             BaseParameterName = baseParameterName;
@@ -219,13 +219,13 @@ namespace Obtanix.Sid.Descriptors
         }
 
         public ParameterName BaseParameterName { get; private set; }
-        public int Bit { get; private set; }
+        internal int Bit { get; private set; }
     }
 
     /// <summary>A derived value: base * Scale + Offset.</summary>
     public class ExpressionDescriptor
     {
-        public ExpressionDescriptor(ParameterName parameterName, double scale, double offset)
+        internal ExpressionDescriptor(ParameterName parameterName, double scale, double offset)
         {
             ParameterName = parameterName;
             Scale = scale;
@@ -233,10 +233,10 @@ namespace Obtanix.Sid.Descriptors
         }
 
         public ParameterName ParameterName { get; private set; }
-        public double Scale { get; private set; }
-        public double Offset { get; private set; }
+        internal double Scale { get; private set; }
+        internal double Offset { get; private set; }
 
-        public double Evaluate(double baseValue)
+        internal double Evaluate(double baseValue)
         {
             return baseValue * Scale + Offset;
         }
@@ -256,7 +256,7 @@ namespace Obtanix.Sid.Descriptors
 
     public class ParameterDescriptor : IParameterDescriptor
     {
-        public ParameterDescriptor(ParameterName name, IDataTypeDescriptor dataType, string defaultText, uint? address,
+        internal ParameterDescriptor(ParameterName name, IDataTypeDescriptor dataType, string defaultText, uint? address,
             bool isReadOnly, bool isSetting, ExpressionDescriptor expression, string group)
         {
             Name = name;
@@ -271,19 +271,19 @@ namespace Obtanix.Sid.Descriptors
 
         public ParameterName Name { get; private set; }
         public IDataTypeDescriptor DataTypeDescriptor { get; private set; }
-        public string Default { get; private set; }
+        internal string Default { get; private set; }
         public uint? Address { get; private set; }
         public bool IsReadOnly { get; private set; }
         public bool IsSetting { get; private set; }
         public ExpressionDescriptor ExpressionDescriptor { get; private set; }
-        public string Group { get; private set; }
+        internal string Group { get; private set; }
 
         public bool IsDerived
         {
             get { return ExpressionDescriptor != null || DataTypeDescriptor is IBitFieldDataTypeDescriptor; }
         }
 
-        public bool IsArray
+        internal bool IsArray
         {
             get { return ((DataTypeDescriptor)DataTypeDescriptor).Length > 0; }
         }
@@ -298,13 +298,13 @@ namespace Obtanix.Sid.Descriptors
             }
         }
 
-        public DataTypeDescriptor Type
+        internal DataTypeDescriptor Type
         {
             get { return (DataTypeDescriptor)DataTypeDescriptor; }
         }
 
         /// <summary>The default as text: one value, or an array's elements.</summary>
-        public TextValue DefaultValue
+        internal TextValue DefaultValue
         {
             get
             {
@@ -325,7 +325,7 @@ namespace Obtanix.Sid.Descriptors
 
     public class LookupTableDescriptor
     {
-        public LookupTableDescriptor(ParameterName name, List<ParameterDescriptor> indexArrays, ParameterDescriptor outputArray,
+        internal LookupTableDescriptor(ParameterName name, List<ParameterDescriptor> indexArrays, ParameterDescriptor outputArray,
             bool isReadOnly, bool isSetting, string group)
         {
             Name = name;
@@ -339,14 +339,14 @@ namespace Obtanix.Sid.Descriptors
         public ParameterName Name { get; private set; }
         public List<ParameterDescriptor> IndexArrayDescriptors { get; private set; }
         public ParameterDescriptor OutputArrayDescriptor { get; private set; }
-        public bool IsReadOnly { get; private set; }
-        public bool IsSetting { get; private set; }
-        public string Group { get; private set; }
+        internal bool IsReadOnly { get; private set; }
+        internal bool IsSetting { get; private set; }
+        internal string Group { get; private set; }
     }
 
     public class AttributeDescriptor
     {
-        public AttributeDescriptor(string name, IDataTypeDescriptor dataType)
+        internal AttributeDescriptor(string name, IDataTypeDescriptor dataType)
         {
             Name = name;
             DataTypeDescriptor = dataType;
@@ -358,26 +358,26 @@ namespace Obtanix.Sid.Descriptors
 
     public class EventStatusDescriptor
     {
-        public EventStatusDescriptor(ParameterName name, List<AttributeDescriptor> attributes)
+        internal EventStatusDescriptor(ParameterName name, List<AttributeDescriptor> attributes)
         {
             Name = name;
             Attributes = attributes;
         }
 
-        public ParameterName Name { get; private set; }
+        internal ParameterName Name { get; private set; }
         public List<AttributeDescriptor> Attributes { get; private set; }
     }
 
     /// <summary>A SID group: the names of the parameters, arrays and tables it holds.</summary>
     public class GroupDescriptor
     {
-        public GroupDescriptor(string name)
+        internal GroupDescriptor(string name)
         {
             Name = name;
             ParameterNames = new List<ParameterName>();
         }
 
         public string Name { get; private set; }
-        public List<ParameterName> ParameterNames { get; private set; }
+        internal List<ParameterName> ParameterNames { get; private set; }
     }
 }

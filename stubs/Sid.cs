@@ -13,7 +13,7 @@ namespace Obtanix.Sid
     {
         private readonly string _id;
 
-        public ApplicationIdentifier(string id)
+        internal ApplicationIdentifier(string id)
         {
             _id = id ?? string.Empty;
         }
