@@ -195,6 +195,32 @@ namespace Obtanix.DataAccess
             document.Save(Environment.GetEnvironmentVariable(Variable));
         }
 
+        /// <summary>Runs one step of a procedure through the synchronizing object, unless the
+        /// procedure has stopped; a step that throws fails the procedure with its message.</summary>
+        internal static void Step(ISynchronizeInvoke synchronizeObject, Func<bool> stopped, Action<string> failed, Action step)
+        {
+            Post(synchronizeObject, () =>
+            {
+                if (stopped())
+                {
+                    return;
+                }
+                string failure = null;
+                try
+                {
+                    step();
+                }
+                catch (Exception e)
+                {
+                    failure = e.Message;
+                }
+                if (failure != null)
+                {
+                    failed(failure);
+                }
+            });
+        }
+
         /// <summary>Runs the action through the synchronizing object when there is one.</summary>
         internal static void Post(ISynchronizeInvoke synchronizeObject, Action action)
         {

@@ -172,22 +172,11 @@ namespace Obtanix.ToolKit.Wizard
         /// <summary>Runs one step through the synchronizing object; a failing step ends the load.</summary>
         private void Step(Action step)
         {
-            Bench.Post(_synchronizeObject, () =>
+            Bench.Step(_synchronizeObject, () => _disposed, failure =>
             {
-                if (_disposed)
-                {
-                    return;
-                }
-                try
-                {
-                    step();
-                }
-                catch (Exception e)
-                {
-                    _disposed = true;
-                    _failed(e.Message);
-                }
-            });
+                _disposed = true;
+                _failed(failure);
+            }, step);
         }
 
         public void Dispose()

@@ -477,26 +477,7 @@ namespace Obtanix.Settings
         /// error in the step fails the load.</summary>
         private void Step(Action step)
         {
-            Bench.Post(_synchronizeObject, () =>
-            {
-                if (_disposed)
-                {
-                    return;
-                }
-                string failure = null;
-                try
-                {
-                    step();
-                }
-                catch (Exception e)
-                {
-                    failure = e.Message;
-                }
-                if (failure != null)
-                {
-                    _failed(failure);
-                }
-            });
+            Bench.Step(_synchronizeObject, () => _disposed, _failed, step);
         }
     }
 
@@ -542,26 +523,7 @@ namespace Obtanix.Settings
 
         public void ContinueSaveWithNotes(string notes, ISynchronizeInvoke synchronizeObject)
         {
-            Bench.Post(synchronizeObject, () =>
-            {
-                if (_disposed)
-                {
-                    return;
-                }
-                string failure = null;
-                try
-                {
-                    Save(notes, synchronizeObject);
-                }
-                catch (Exception e)
-                {
-                    failure = e.Message;
-                }
-                if (failure != null)
-                {
-                    _failed(failure);
-                }
-            });
+            Bench.Step(synchronizeObject, () => _disposed, _failed, () => Save(notes, synchronizeObject));
         }
 
         public void Dispose()

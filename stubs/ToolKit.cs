@@ -227,21 +227,7 @@ namespace Obtanix.ToolKit.Wizard
         /// <summary>Runs one step of the build through the synchronizing object; a failing step ends the build.</summary>
         private void Step(Action step)
         {
-            Bench.Post(_synchronizeObject, () =>
-            {
-                if (_disposed)
-                {
-                    return;
-                }
-                try
-                {
-                    step();
-                }
-                catch (Exception e)
-                {
-                    _failed(e.Message);
-                }
-            });
+            Bench.Step(_synchronizeObject, () => _disposed, _failed, step);
         }
 
         public void Dispose()
