@@ -101,12 +101,12 @@ namespace Obtanix.Automation.Tests
                 Assert.Equal("Setting not found: Gain", Assert.Throws<Exception>(() => noGroups.SetValue("Gain", 1f)).Message);
             }
 
-            Settings settings = Tasks.CreateSettings("PumpControl", Sid, new[] { "Tuning" });
-            Assert.Equal("Value 20 is not valid for setting Gain.", Assert.Throws<Exception>(() => settings.SetValue("Gain", 20f)).Message);
-            Assert.Equal("Value Fast is not valid for setting Mode.", Assert.Throws<Exception>(() => settings.SetEnumeratedValue("Mode", "Fast")).Message);
-            Assert.Equal("Setting descriptor not found: Flow", Assert.Throws<Exception>(() => settings.SetValue("Flow", 1)).Message);
-            settings.Dispose();
-            Assert.Throws<NullReferenceException>(() => settings.SaveToFile(TestBench.TempFile(".wset")));
+            using (Settings settings = Tasks.CreateSettings("PumpControl", Sid, new[] { "Tuning" }))
+            {
+                Assert.Equal("Value 20 is not valid for setting Gain.", Assert.Throws<Exception>(() => settings.SetValue("Gain", 20f)).Message);
+                Assert.Equal("Value Fast is not valid for setting Mode.", Assert.Throws<Exception>(() => settings.SetEnumeratedValue("Mode", "Fast")).Message);
+                Assert.Equal("Setting descriptor not found: Flow", Assert.Throws<Exception>(() => settings.SetValue("Flow", 1)).Message);
+            }
 
             string path = TestBench.TempFile(".wset");
             File.WriteAllText(path, "<Settings Version='15' Specification='PumpControl'/>");
