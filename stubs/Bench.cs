@@ -95,21 +95,20 @@ namespace Obtanix.DataAccess
         {
             if (descriptor.ExpressionDescriptor != null)
             {
-                ParameterDescriptor baseDescriptor = sid.ParameterDescriptors[descriptor.ExpressionDescriptor.ParameterName];
-                Write(baseDescriptor, descriptor.ExpressionDescriptor.InverseEvaluate(value, CultureInfo.InvariantCulture,
-                    baseDescriptor.DataTypeDescriptor), sid);
+                ParameterDescriptor baseDescriptor;
+                TextValue baseValue = BaseValueGiving(descriptor, value, sid, out baseDescriptor);
+                Write(baseDescriptor, baseValue, sid);
                 return;
             }
-            string[] elements = value.Elements ?? (descriptor.IsArray ? value.Text.Split(',') : new[] { value.Text });
             _memory[descriptor.Name.EscapedName] = string.Join(",",
-                elements.Select(e => descriptor.Type.Normalize(new TextValue(e, value.Culture)).ToString()).ToArray());
+                Elements(descriptor, value).Select(e => descriptor.Type.Normalize(new TextValue(e, value.Culture)).ToString()).ToArray());
         }
 
         /// <summary>The value that a write of this value would store, checked against the ranges of
         /// the parameter and, for a derived value, of its base.</summary>
         internal bool Fits(ParameterDescriptor descriptor, TextValue value, ISidDocument sid)
         {
-            string[] elements = value.Elements ?? (descriptor.IsArray ? value.Text.Split(',') : new[] { value.Text });
+            string[] elements = Elements(descriptor, value);
             if (descriptor.IsArray && elements.Length != descriptor.Type.Length)
             {
                 return false;
@@ -120,11 +119,25 @@ namespace Obtanix.DataAccess
             }
             if (descriptor.ExpressionDescriptor != null)
             {
-                ParameterDescriptor baseDescriptor = sid.ParameterDescriptors[descriptor.ExpressionDescriptor.ParameterName];
-                return Fits(baseDescriptor, descriptor.ExpressionDescriptor.InverseEvaluate(value, CultureInfo.InvariantCulture,
-                    baseDescriptor.DataTypeDescriptor), sid);
+                ParameterDescriptor baseDescriptor;
+                TextValue baseValue = BaseValueGiving(descriptor, value, sid, out baseDescriptor);
+                return Fits(baseDescriptor, baseValue, sid);
             }
             return !(descriptor.DataTypeDescriptor is IBitFieldDataTypeDescriptor);
+        }
+
+        /// <summary>The elements of an array value, or the one element of a value.</summary>
+        private static string[] Elements(ParameterDescriptor descriptor, TextValue value)
+        {
+            return value.Elements ?? (descriptor.IsArray ? value.Text.Split(',') : new[] { value.Text });
+        }
+
+        /// <summary>The base value that gives this derived value.</summary>
+        private static TextValue BaseValueGiving(ParameterDescriptor descriptor, TextValue value, ISidDocument sid,
+            out ParameterDescriptor baseDescriptor)
+        {
+            baseDescriptor = sid.ParameterDescriptors[descriptor.ExpressionDescriptor.ParameterName];
+            return descriptor.ExpressionDescriptor.InverseEvaluate(value, CultureInfo.InvariantCulture, baseDescriptor.DataTypeDescriptor);
         }
 
         /// <summary>A table's index arrays and output array: memory text "i1;i2;...;output".</summary>

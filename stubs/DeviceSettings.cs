@@ -114,7 +114,7 @@ namespace Obtanix.Settings
             if (table != null)
             {
                 var arrays = table.IndexArrays.Concat(new[] { table.OutputArray })
-                    .Select(a => new TextValue(a.TextValue.Elements.Select(e => e.ToString()).ToArray(), null)).ToList();
+                    .Select(ElementsOf).ToList();
                 var descriptors = table.Descriptor.IndexArrayDescriptors.Concat(new[] { table.Descriptor.OutputArrayDescriptor }).ToList();
                 if (table.Descriptor.IsReadOnly || Enumerable.Range(0, arrays.Count).Any(i => !bench.Fits(descriptors[i], arrays[i], sid)))
                 {
@@ -125,14 +125,18 @@ namespace Obtanix.Settings
             }
             var array = setting as IArrayParameter;
             ParameterDescriptor descriptor = array != null ? array.Descriptor : ((IBasicParameter)setting).Descriptor;
-            TextValue value = array != null ? new TextValue(array.TextValue.Elements.Select(e => e.ToString()).ToArray(), null)
-                                            : ((IBasicParameter)setting).TextValue;
+            TextValue value = array != null ? ElementsOf(array) : ((IBasicParameter)setting).TextValue;
             if (descriptor.IsReadOnly || !bench.Fits(descriptor, value, sid))
             {
                 return false;
             }
             bench.Write(descriptor, value, sid);
             return true;
+        }
+
+        private static TextValue ElementsOf(IArrayParameter array)
+        {
+            return new TextValue(array.TextValue.Elements.Select(e => e.ToString()).ToArray(), null);
         }
     }
 }
