@@ -33,9 +33,8 @@ namespace Obtanix.Automation
             if (param.IsDerived)
                 AddBaseParameter(parameterDocument, param.Descriptor, parameters);
 
-            // Add throws if the same name is requested twice, or if a requested name was already
-            // added as another parameter's base.
-            parameters.Add(param.Name, param);
+            // A name requested twice, or already added as another parameter's base, is read once.
+            parameters[param.Name] = param;
         }
 
         private static void AddBaseParameter(IParameterDocument paramDoc, ParameterDescriptor paramDesc, IDictionary<ParameterName, object> parameters)

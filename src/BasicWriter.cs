@@ -85,7 +85,8 @@ namespace Obtanix.Automation
             if (parameter.IsDerived)
                 AddBaseParameter(parameterDocument, parameter.Descriptor, value, parameters, valueStore);
 
-            parameters.Add(parameter.Name, parameter);
+            // A base added for an earlier derived parameter keeps the value computed for it.
+            parameters[parameter.Name] = parameter;
 
             if (!AddSetting(parameter.Descriptor, value, valueStore, errorMsgs))
                 RemoveParameter(parameter, parameterDocument, parameters, valueStore);

@@ -27,8 +27,7 @@ namespace Obtanix.Automation
         private string _hostAddress;
         private Type _protocol;
         /// <summary>
-        /// The Servlink methods leave the port as it is, so a Servlink session uses 666 or whatever
-        /// port an earlier XCP call set.
+        /// The Servlink methods set the Servlink port 666; the XCP and programming calls set their own.
         /// </summary>
         private int _port = 666;
 
@@ -50,6 +49,7 @@ namespace Obtanix.Automation
             string password)
         {
             _hostAddress = hostAddress;            
+            _port = 666;
             _protocol = typeof(Obtanix.Servlink.Tcp.ApplicationProtocolFactory);
             // The network is found by the name "TCP/IP"; the address reaches it only through
             // ConfigureNetwork.
@@ -70,6 +70,7 @@ namespace Obtanix.Automation
             string password, int securityLevel)
         {
             _hostAddress = hostAddress;
+            _port = 666;
             _protocol = typeof(Obtanix.Servlink.Tcp.ApplicationProtocolFactory);
             return CreateSession(string.Empty, sidLocation, "TCP/IP",
                 new SecurityCredentials(securityLevel, password));

@@ -145,18 +145,16 @@ namespace Obtanix.Automation
 
                 // A failed base parameter, which was added only to carry a derived value, is
                 // reported under the derived name the caller asked for.
-                if (param != null && IsBaseParameter(param, out derivedParameter, _parameters))
+                if (param != null && Array.IndexOf(_parameterNames, name) < 0 && IsBaseParameter(param, out derivedParameter, _parameters))
                 {
                     name = derivedParameter.Name.EscapedName;
                 }
             }
 
-            // An earlier empty result may be overwritten by a failure. Any other second result for
-            // the same name throws from Add.
-            if (_writeErrorMsgs.ContainsKey(name) && _writeErrorMsgs[name] == string.Empty)
+            // An earlier empty result may be overwritten by a failure. An earlier failure for the
+            // same name is kept.
+            if (!_writeErrorMsgs.ContainsKey(name) || _writeErrorMsgs[name] == string.Empty)
                 _writeErrorMsgs[name] = errorMsg;
-            else
-                _writeErrorMsgs.Add(name, errorMsg);
 
             // The next write is started from inside this callback, so writes run one after
             // another, never in parallel.

@@ -54,6 +54,18 @@ namespace Obtanix.Automation.Tests
         }
 
         [Fact]
+        public void ServlinkSessionsDialTheServlinkPortAfterAnXcpSession()
+        {
+            using (IpNetwork ip = Tasks.CreateIpNetwork())
+            {
+                ip.CreateXcpTcpSession("localhost", 5555, _sid).Close();
+                ip.CreateServlinkTcpSession("localhost", _sid, "service", 2).Close();
+                ip.CreateXcpTcpSession("localhost", 5555, _sid).Close();
+                ip.CreateServlinkTcpSession("pump-b", _sid, "admin", "secret").Close();
+            }
+        }
+
+        [Fact]
         public void ConnectingFailsWithTheReason()
         {
             using (IpNetwork ip = Tasks.CreateIpNetwork())

@@ -17,6 +17,10 @@ namespace Obtanix.Automation.Tests
             Assert.Equal("Manual", values[3].Data);
             Assert.Equal("SN-1", values[4].Data);
             Assert.Equal("Parameter cannot be found or is not a supported type.", values[5].ErrorMessage);
+
+            // A derived value asked for before its base.
+            Assert.Equal(new object[] { 250f, 2.5f }, Array.ConvertAll(_session.ReadValues(new[] { "GainPercent", "Gain" }), v => (object)v.Data));
+            Assert.Equal(new object[] { true, (byte)5 }, Array.ConvertAll(_session.ReadValues(new[] { "Running", "Status" }), v => (object)v.Data));
         }
 
         [Fact]
@@ -40,6 +44,14 @@ namespace Obtanix.Automation.Tests
             Assert.Equal("Value 3.5 is not valid for StepsTenths.",
                 _session.WriteValues(new[] { "StepsTenths" }, new[] { "3.5" })[0]);
             Assert.Equal((short)3, _session.ReadValues(new[] { "Steps" })[0].Data);
+
+            // A base its derived value puts out of range fails under the derived name, and a base the
+            // caller asked for fails under its own.
+            Assert.Equal(new[] { "Failure writing Gain" }, _session.WriteValues(new[] { "GainPercent" }, new[] { "5000" }));
+            Assert.Equal(4.2f, _session.ReadValues(new[] { "Gain" })[0].Data);
+            Assert.Equal(new[] { "Failure writing Gain", "" }, _session.WriteValues(new[] { "Gain", "GainPercent" }, new[] { "50", "300" }));
+            Assert.Equal(3f, _session.ReadValues(new[] { "Gain" })[0].Data);
+            Assert.Equal(new[] { "", "" }, _session.WriteValues(new[] { "GainPercent", "Gain" }, new[] { "350", "4" }));
         }
 
         [Fact]
