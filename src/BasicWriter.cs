@@ -43,9 +43,9 @@ namespace Obtanix.Automation
 
                 object value = values[valueIndex];
                 
-                // The value is converted to text with ToString, and the culture passed in then
-                // decides how that text is parsed.
-                AddParameter(parameter, parameterDocument, new TextValue(value.ToString(), cultureInfo), parameters, valueStore, errorMsgs);
+                // The value is converted to text in the culture passed in, which then decides how
+                // that text is parsed.
+                AddParameter(parameter, parameterDocument, new TextValue(Convert.ToString(value, cultureInfo), cultureInfo), parameters, valueStore, errorMsgs);
                 valueIndex++;
             }
         }
@@ -81,31 +81,30 @@ namespace Obtanix.Automation
         private static void AddParameter(IBasicParameter parameter, IParameterDocument parameterDocument, TextValue value, IDictionary<ParameterName, object> parameters, ValueStore valueStore, IDictionary<string, string> errorMsgs)
         {
             // The base is added first, so when the derived setting fails the base can be undone as
-            // well.
-            if (parameter.IsDerived)
-                AddBaseParameter(parameterDocument, parameter.Descriptor, value, parameters, valueStore);
+            // well, unless an earlier name had added it.
+            bool baseAdded = parameter.IsDerived && AddBaseParameter(parameterDocument, parameter.Descriptor, value, parameters, valueStore);
 
             // A base added for an earlier derived parameter keeps the value computed for it.
             parameters[parameter.Name] = parameter;
 
             if (!AddSetting(parameter.Descriptor, value, valueStore, errorMsgs))
-                RemoveParameter(parameter, parameterDocument, parameters, valueStore);
+                RemoveParameter(parameter, baseAdded, parameterDocument, parameters, valueStore);
         }
 
-        private static void AddBaseParameter(IParameterDocument paramDoc, ParameterDescriptor derivedParamDesc, TextValue derivedValue, IDictionary<ParameterName, object> parameters, ValueStore valueStore)
+        private static bool AddBaseParameter(IParameterDocument paramDoc, ParameterDescriptor derivedParamDesc, TextValue derivedValue, IDictionary<ParameterName, object> parameters, ValueStore valueStore)
         {
             ExpressionDescriptor expressionDesc = derivedParamDesc.ExpressionDescriptor;
 
             // Without an expression there is no inverse, so only the derived value is stored.
             if (expressionDesc == null)
-                return;
+                return false;
             
             ParameterName baseParamName = expressionDesc.ParameterName;
 
             // If two derived parameters share a base, only the first one's inverse is stored as
             // the base value.
             if (baseParamName == null || parameters.ContainsKey(baseParamName))
-                return;
+                return false;
 
             IBasicParameter baseParam = paramDoc.Parameter(baseParamName);
             parameters.Add(baseParamName, baseParam);
@@ -113,19 +112,19 @@ namespace Obtanix.Automation
             // derived value. The invariant culture is used here, not the caller's culture.
             TextValue baseValue = expressionDesc.InverseEvaluate(derivedValue, CultureInfo.InvariantCulture, baseParam.Descriptor.DataTypeDescriptor);
             valueStore.AddSetting(baseParam.Descriptor, baseValue);
+            return true;
         }
 
-        private static void RemoveParameter(IBasicParameter parameter, IParameterDocument parameterDocument, IDictionary<ParameterName, object> parameters, ValueStore valueStore)
+        private static void RemoveParameter(IBasicParameter parameter, bool baseAdded, IParameterDocument parameterDocument, IDictionary<ParameterName, object> parameters, ValueStore valueStore)
         {
-            if (parameter.IsDerived)
+            if (baseAdded)
                 RemoveBaseParameter(parameterDocument, parameter.Descriptor, parameters, valueStore);
 
             parameters.Remove(parameter.Name);
         }
 
         /// <summary>
-        /// Undoes the base that was added. This can also remove a base that an earlier derived
-        /// parameter shares.
+        /// Undoes the base that was added for this derived parameter.
         /// </summary>
         private static void RemoveBaseParameter(IParameterDocument paramDoc, ParameterDescriptor paramDesc, IDictionary<ParameterName, object> parameters, ValueStore valueStore)
         {

@@ -68,8 +68,8 @@ namespace Obtanix.Automation
                 return;
             }
 
-            // The path ends in the local time to the second, so two compares started within the
-            // same second get the same file name.
+            // The path ends in the local time to the second and a unique part, so two compares
+            // started within the same second get files of their own.
             _temporarySettingsFilePath = CreateTemporarySettingsFilePath();
 
             _deviceSettings = new SettingsFile(_temporarySettingsFilePath);
@@ -108,6 +108,11 @@ namespace Obtanix.Automation
 
             _disposed = true;
 
+            if (_originalSettings != null)
+            {
+                _originalSettings.Dispose();
+            }
+
             if (_saveProcedure != null)
             {
                 _saveProcedure.Dispose();
@@ -130,9 +135,10 @@ namespace Obtanix.Automation
 
         private string CreateTemporarySettingsFilePath()
         {
-            // Example: "__DeviceSettings.2000-Jan-05 14.03.09.wset" in the user's temp folder. The
-            // month name follows the current culture.
-            return Path.GetTempPath() + "__DeviceSettings." + DateTime.Now.ToString("yyyy-MMM-dd HH.mm.ss") + ".wset";
+            // Example: "__DeviceSettings.2000-Jan-05 14.03.09.<guid>.wset" in the user's temp
+            // folder. The month name follows the current culture.
+            return Path.GetTempPath() + "__DeviceSettings." + DateTime.Now.ToString("yyyy-MMM-dd HH.mm.ss") + "."
+                + Guid.NewGuid().ToString("N") + ".wset";
         }
 
         private void StartSave()

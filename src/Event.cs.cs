@@ -48,9 +48,8 @@ namespace Obtanix.Automation
                 stringBuilder.Append(kvp.Key + " - " + kvp.Value + ", ");
             }
 
-            // Cuts off the trailing ", ". With no attributes the length is 0, so the start index
-            // would be negative and this would throw.
-            return stringBuilder.ToString(0, stringBuilder.Length - 2);
+            // Cuts off the trailing ", ". With no attributes the text stays empty.
+            return stringBuilder.ToString(0, Math.Max(0, stringBuilder.Length - 2));
         }
     }
 }

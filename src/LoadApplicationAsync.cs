@@ -130,8 +130,7 @@ namespace Obtanix.Automation
             _finished = finished;
             _currentProgress = new Progress();
 
-            // These session subscriptions are removed only when the session aborts, not by
-            // Dispose, so a load that finishes normally stays subscribed.
+            // These session subscriptions are removed when the session aborts or by Dispose.
             _session.SidRequested += SessionSidRequested;
             _session.Aborted += SessionDisconnected;
         }
@@ -152,6 +151,7 @@ namespace Obtanix.Automation
                 _firmwareUpdateProcedure.Dispose();
                 _firmwareUpdateProcedure = null;
             }
+            StopListeningTo(_session);
         }
         #endregion
 

@@ -54,10 +54,10 @@ namespace Obtanix.Automation
                     continue;
                 }
 
-                // Every cell is turned into text so the store can parse it using cultureInfo. A
-                // value that is not a LookupTableValue throws NullReferenceException.
+                // Every cell is turned into text in cultureInfo so the store can parse it using
+                // cultureInfo. A value that is not a LookupTableValue throws NullReferenceException.
                 var valueArray = new TextValue(((values[index] as LookupTableValue).OutputArray)
-                    .Select(data => Convert.ToString(data)).ToArray(), cultureInfo);
+                    .Select(data => Convert.ToString(data, cultureInfo)).ToArray(), cultureInfo);
 
                 var indexList = new List<TextValue>();
 
@@ -65,7 +65,7 @@ namespace Obtanix.Automation
                 // dimensions.
                 foreach (var list in (values[index] as LookupTableValue).IndexArray)
                 {
-                    var indexArray = new TextValue(list.Select(data => Convert.ToString(data)).ToArray(), cultureInfo);
+                    var indexArray = new TextValue(list.Select(data => Convert.ToString(data, cultureInfo)).ToArray(), cultureInfo);
                     indexList.Add(indexArray);
                 }
 

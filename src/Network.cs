@@ -95,8 +95,8 @@ namespace Obtanix.Automation
         private INetwork GetNetwork(string networkName, ISynchronizeInvoke synchronizingObject)
         {
             // A network named after a serial port needs the shared serial host before the networks
-            // are created.
-            if (SerialPort.GetPortNames().Contains(networkName))
+            // are created; later sessions share the same host.
+            if (_sharedSerialClient == null && SerialPort.GetPortNames().Contains(networkName))
             {
                 _sharedSerialClient = SharedSerialHostActivation.ActivateHostSync(synchronizingObject);
             }

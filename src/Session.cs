@@ -929,6 +929,11 @@ namespace Obtanix.Automation
                 {
                     throw Exception;
                 }
+                // A compare cancelled from the tray has no result to return.
+                if (_threadBlocker.DialogResult == DialogResult.Cancel)
+                {
+                    throw new OperationCanceledException(ErrorStatus);
+                }
                 // This returns the match result only after the wait has ended without any
                 // exception.
                 return asyncCompare.SettingsMatch;
@@ -1036,11 +1041,30 @@ namespace Obtanix.Automation
         }
 
         /// <summary>
-        /// Called by the reader, writer or async operation when it has finished. Setting
-        /// DialogResult ends the modal wait in the public method. The tray then goes back to the
-        /// connected text and the Close Session menu.
+        /// Handed to the reader, writer or async operation as it starts, bound to the blocker that
+        /// waits for it: an operation cancelled from the tray that finishes later then does not
+        /// end the wait of the next one.
         /// </summary>
-        private void OperationComplete()
+        private Action OperationComplete
+        {
+            get
+            {
+                Form threadBlocker = _threadBlocker;
+                return () =>
+                {
+                    if (threadBlocker == _threadBlocker)
+                    {
+                        CompleteOperation();
+                    }
+                };
+            }
+        }
+
+        /// <summary>
+        /// Called when the operation has finished. Setting DialogResult ends the modal wait in the
+        /// public method. The tray then goes back to the connected text and the Close Session menu.
+        /// </summary>
+        private void CompleteOperation()
         {
             _threadBlocker.DialogResult = DialogResult.OK;
             // The check runs right after the assignment, so it only finds a difference if the form
@@ -1083,10 +1107,15 @@ namespace Obtanix.Automation
         /// A new hidden Form is built for every operation. Each operation adds its own Load
         /// handler, and a fresh form keeps those handlers from piling up across calls. It also
         /// starts with DialogResult None, so an earlier result cannot end the next wait at once.
-        /// The form is minimized and kept out of the taskbar so it never shows to the user.
+        /// The form is minimized and kept out of the taskbar so it never shows to the user. The
+        /// blocker of the operation before, only hidden by its Close, is disposed.
         /// </summary>
         private void SetupThreadBlocker()
         {
+            if (_threadBlocker != null)
+            {
+                _threadBlocker.Dispose();
+            }
             _threadBlocker = new Form();
             _threadBlocker.ShowInTaskbar = false;
             _threadBlocker.WindowState = FormWindowState.Minimized;

@@ -41,7 +41,7 @@ namespace Obtanix.Automation
         
         /// <summary>
         /// Opens an existing file. The version check runs before the compatibility check, and
-        /// either failure throws after tracing the path.
+        /// either failure throws after tracing the path and releasing the tray icon and the file.
         /// </summary>
         internal Settings(string filePath, ISidDocument sidDocument)
         {
@@ -52,6 +52,7 @@ namespace Obtanix.Automation
             if (!SettingsFile.IsSupportedVersion(_settingsFile.Version))
             {
                 System.Diagnostics.Trace.WriteLine("Settings file version is not supported in " + filePath, "Settings"); 
+                Dispose();
                 throw new InvalidOperationException("Settings file version is not supported");
             }
 
@@ -60,6 +61,7 @@ namespace Obtanix.Automation
             {
                 System.Diagnostics.Trace.WriteLine(String.Format("Settings file {0} and SID document are not compatible",
                                                             filePath), "Settings");
+                Dispose();
                 throw new InvalidOperationException("The settings file and SID document are not compatible");
             }
         }

@@ -48,10 +48,12 @@ namespace Obtanix.Automation
                 addParameter(name, _parameters, parameterDocument, _errorMsgs);
             }
 
-            // When nothing is readable, completion is signalled at once. Construction continues
-            // and still starts the read chain.
+            // When nothing is readable, completion is signalled at once and no read chain starts.
             if (_parameters.Count == 0)
+            {
                 _valuesRead();
+                return;
+            }
 
             _valueSaver = GetSettingsSaver(_parameters, parameterDocument, applicationProtocolFactory);
             _valueSaver.File = this._valueStore;

@@ -51,10 +51,12 @@ namespace Obtanix.Automation
             // the parameter map.
             addParameters(parameterNames, values, _parameters, parameterDocument, cultureInfo, _valueStore, _writeErrorMsgs);
 
-            // When nothing is writable, completion is signalled at once. Construction still
-            // continues and still starts a write pass on the empty settings.
+            // When nothing is writable, completion is signalled at once and no write pass starts.
             if (_parameters.Count == 0)
+            {
                 _valuesWritten();
+                return;
+            }
 
             _deviceSettings = GetDeviceSettings(_parameters, parameterDocument, applicationProtocolFactory);
             // The store holds only the values to write, so no value save is expected after the
@@ -63,8 +65,7 @@ namespace Obtanix.Automation
             _deviceSettings.File = this._valueStore;
 
             // The connection is checked only after parsing, so bad input is reported through
-            // errors even while offline. An empty request can signal completion and then still
-            // throw here.
+            // errors even while offline.
             if (!_session.IsConnected)
                 throw new InvalidOperationException("Device is not connected.");            
             // This must be subscribed before the first write. A dropped connection then ends the

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xunit;
 
 namespace Obtanix.Automation.Tests
@@ -41,6 +42,12 @@ namespace Obtanix.Automation.Tests
             Assert.Equal(new[] { "", "Parameter cannot be found or is not a supported type." },
                 _session.WriteLookupTables(new[] { "Map", "Nope" }, new[] { written, written }));
             Assert.Equal("10, 20, 30, 4, 5, 6", _session.ReadLookupTables(new[] { "Map" })[0].ToString());
+
+            // Numbers are written in the session's culture, whatever the thread's.
+            _session.Culture = new CultureInfo("de-DE");
+            var trim = new LookupTableValue(DateTime.Now, "", new[] { new IConvertible[] { 0.5f, 1.5f } }, new IConvertible[] { 2.5f, 3.5f });
+            Assert.Equal(new[] { "" }, _session.WriteLookupTables(new[] { "Trim" }, new[] { trim }));
+            Assert.Equal("0.5, 1.5, 2.5, 3.5", _session.ReadLookupTables(new[] { "Trim" })[0].ToString());
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace Obtanix.Automation.Tests
             _session.Culture = new CultureInfo("de-DE");
             Assert.Equal(new[] { "", "" }, _session.WriteValues(new[] { "Gain", "Mode" }, new[] { "3,5", "Auto" }));
             Assert.Equal(new[] { "" }, _session.WriteValues(new[] { "Steps" }, new object[] { 42 }));
+            Assert.Equal(new[] { "" }, _session.WriteValues(new[] { "Gain" }, new object[] { 3.5f }));
 
             Value[] values = _session.ReadValues(new[] { "Gain", "GainPercent", "Mode", "Steps" });
             Assert.Equal(new object[] { 3.5f, 350f, "Auto", (short)42 }, Array.ConvertAll(values, v => (object)v.Data));
@@ -44,6 +45,10 @@ namespace Obtanix.Automation.Tests
             Assert.Equal("Value 3.5 is not valid for StepsTenths.",
                 _session.WriteValues(new[] { "StepsTenths" }, new[] { "3.5" })[0]);
             Assert.Equal((short)3, _session.ReadValues(new[] { "Steps" })[0].Data);
+            // The base the caller asked for is written even when its derived value is refused.
+            Assert.Equal(new[] { "", "Value 3.5 is not valid for StepsTenths." },
+                _session.WriteValues(new[] { "Steps", "StepsTenths" }, new[] { "7", "3.5" }));
+            Assert.Equal((short)7, _session.ReadValues(new[] { "Steps" })[0].Data);
 
             // A base its derived value puts out of range fails under the derived name, and a base the
             // caller asked for fails under its own.
