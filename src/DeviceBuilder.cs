@@ -20,14 +20,14 @@ namespace Obtanix.Automation
         private Action<ISession> _sessionSelected;
 
         private readonly string _deviceId;
-        private readonly ISidDocumentProvider _sidDoucmentProvider;
+        private readonly ISidDocumentProvider _sidDocumentProvider;
         private readonly object _securityCredentials;
         private readonly ISynchronizeInvoke _synchronizingObject;
         private readonly INetwork _network;
 
         internal DeviceBuilder(INetwork network,
             string deviceId,
-            ISidDocumentProvider sidDoucmentProvider, 
+            ISidDocumentProvider sidDocumentProvider, 
             object securityCredentials,
             ToolKit.Wizard.DeviceBuilder.DeviceBuilderFinishedDelegate finished,
             Action<Exception> failed,
@@ -36,7 +36,7 @@ namespace Obtanix.Automation
             IServiceProvider serviceProvider)
         {
             _deviceId = deviceId;
-            _sidDoucmentProvider = sidDoucmentProvider;
+            _sidDocumentProvider = sidDocumentProvider;
             _securityCredentials = securityCredentials;
             _sessionSelected = sessionSelected;
             _failed = failed;
@@ -47,7 +47,7 @@ namespace Obtanix.Automation
             // RequestForSidDocument would throw when it dereferences it.
             _deviceBuilder = new ToolKit.Wizard.DeviceBuilder(
                 network,
-                _sidDoucmentProvider != null,
+                _sidDocumentProvider != null,
                 finished,
                 DeviceBuilderFailed,
                 serviceProvider,
@@ -89,11 +89,11 @@ namespace Obtanix.Automation
             _failed(new Exception(string.Format("Failed to connect: {0}", reason)));
         }
 
-        private void CredentialsRequested(ISession session, Action<AccountBasedSecurityCredentials> CredentialsSupplied)
+        private void CredentialsRequested(ISession session, Action<AccountBasedSecurityCredentials> credentialsSupplied)
         {
             // Always supplies the constructor's credentials; the cast throws if that object is not
             // account based.
-            CredentialsSupplied((AccountBasedSecurityCredentials)_securityCredentials);
+            credentialsSupplied((AccountBasedSecurityCredentials)_securityCredentials);
         }
         
         private void RequestForSidDocument(ISession session)
@@ -114,7 +114,7 @@ namespace Obtanix.Automation
                     return;
                 }
 
-                var sidDocument = _sidDoucmentProvider.GetSidDocument(session.ApplicationId);
+                var sidDocument = _sidDocumentProvider.GetSidDocument(session.ApplicationId);
                 if (sidDocument != null)
                 {
                     Trace("Connected to device - " + session.DeviceNetworkId);

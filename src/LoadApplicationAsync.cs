@@ -35,7 +35,7 @@ namespace Obtanix.Automation
         /// <summary>
         /// The parallel constructors are done for two reasons:
         ///     1) To enforce a consistent order or parameters
-        ///     2) To call StarLoad() after _securityPasswordProvider is set
+        ///     2) To call StartLoad() after _securityPasswordProvider is set
         /// </summary>
         /// <param name="network"></param>
         /// <param name="session"></param>
@@ -58,7 +58,7 @@ namespace Obtanix.Automation
         /// <summary>
         /// The parallel constructors are done for two reasons:
         ///     1) To enforce a consistent order or parameters
-        ///     2) To call StarLoad() after _securityPasswordProvider is set
+        ///     2) To call StartLoad() after _securityPasswordProvider is set
         /// </summary>
         /// <param name="network"></param>
         /// <param name="session"></param>
@@ -81,7 +81,7 @@ namespace Obtanix.Automation
         /// <summary>
         /// The parallel constructors are done for two reasons:
         ///     1) To enforce a consistent order or parameters
-        ///     2) To call StarLoad() after _securityPasswordProvider is set
+        ///     2) To call StartLoad() after _securityPasswordProvider is set
         /// </summary>
         /// <param name="network"></param>
         /// <param name="session"></param>

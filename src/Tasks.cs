@@ -405,7 +405,7 @@ namespace Obtanix.Automation
                 // FileMode.Create truncates an existing log. FileShare.Read lets other readers
                 // open the file while it is being written.
                 FileStream logFile = new FileStream(fullLogFileName, FileMode.Create, FileAccess.Write, FileShare.Read);
-			    Trace.Listeners.Add(new ToolKitDiagnosticTraceListner(logFile));
+			    Trace.Listeners.Add(new ToolKitDiagnosticTraceListener(logFile));
 			}
 			catch (System.IO.IOException)
 			{

@@ -14,7 +14,7 @@ namespace Obtanix.Automation
     /// </summary>
     internal abstract class ValueReader
     {
-        private const string UnknowParameterNameFlag = "Unknown";
+        private const string UnknownParameterNameFlag = "Unknown";
 
         private readonly SettingsSaver _valueSaver;
         private readonly ValueStore _valueStore = new ValueStore();
@@ -110,7 +110,7 @@ namespace Obtanix.Automation
         private void Reconnecting(ISession session)
         {
             // A second reconnect would throw on the duplicate key.
-            _errorMsgs.Add(UnknowParameterNameFlag, "Connection Lost");
+            _errorMsgs.Add(UnknownParameterNameFlag, "Connection Lost");
             SignalValuesRead(session);
         }
 

@@ -17,7 +17,7 @@ namespace Obtanix.Automation
     /// </summary>
     internal abstract class ValueWriter
     {
-        internal const string UnknowParameterNameFlag = "Unknown";
+        internal const string UnknownParameterNameFlag = "Unknown";
 
         private readonly DeviceSettings _deviceSettings;
         private readonly ValueStore _valueStore = new ValueStore();
@@ -92,8 +92,8 @@ namespace Obtanix.Automation
                     }
                     else 
                     {
-                        if (_writeErrorMsgs.ContainsKey(UnknowParameterNameFlag))                        
-                            list.Add(_writeErrorMsgs[UnknowParameterNameFlag]);                        
+                        if (_writeErrorMsgs.ContainsKey(UnknownParameterNameFlag))                        
+                            list.Add(_writeErrorMsgs[UnknownParameterNameFlag]);                        
                         else
                             list.Add(string.Empty);
                     }
@@ -166,7 +166,7 @@ namespace Obtanix.Automation
         private void Reconnecting(ISession session)
         {
             // This throws if a reconnect fires twice, because the flag key would already exist.
-            _writeErrorMsgs.Add(UnknowParameterNameFlag, "Connection Lost");
+            _writeErrorMsgs.Add(UnknownParameterNameFlag, "Connection Lost");
             SignalValuesWritten(session);
         }
 

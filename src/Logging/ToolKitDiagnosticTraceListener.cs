@@ -6,9 +6,9 @@ namespace Obtanix.Automation.Logging
     /// <summary>
     /// Writes the library's trace lines to the log stream that Tasks.StartTraceLog opens.
     /// </summary>
-    internal class ToolKitDiagnosticTraceListner : TextWriterTraceListener
+    internal class ToolKitDiagnosticTraceListener : TextWriterTraceListener
     {
-        internal ToolKitDiagnosticTraceListner(Stream logStream)
+        internal ToolKitDiagnosticTraceListener(Stream logStream)
             : base(logStream)
         {
         }
