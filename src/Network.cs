@@ -207,9 +207,9 @@ namespace Obtanix.Automation
             _configuration = new XcpCanConfig(_baudRate, new CanIdentifier(isExtendedCommandId, commandId), new CanIdentifier(isExtendedResponseId, responseId));
             // No description file is needed for programming. The session is disposed as soon as
             // the load ends, even when it fails.
-            using (Session device = CreateSession(string.Empty, (ISidDocumentProvider)null, _adapterName, null))
+            using (Session session = CreateSession(string.Empty, (ISidDocumentProvider)null, _adapterName, null))
             {
-                device.LoadApplication(filePath, securityDllPath, progressListener);
+                session.LoadApplication(filePath, securityDllPath, progressListener);
             }
         }
 
@@ -217,9 +217,9 @@ namespace Obtanix.Automation
         {
             _configuration = new XcpCanConfig(_baudRate, new CanIdentifier(isExtendedCommandId, commandId), new CanIdentifier(isExtendedResponseId, responseId));
             // The password goes to the load step, not to session creation.
-            using (Session device = CreateSession(string.Empty, (ISidDocumentProvider)null, _adapterName, null))
+            using (Session session = CreateSession(string.Empty, (ISidDocumentProvider)null, _adapterName, null))
             {
-                device.LoadApplication(filePath, securityDllPath, password, progressListener);
+                session.LoadApplication(filePath, securityDllPath, password, progressListener);
             }
         }
 

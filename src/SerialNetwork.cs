@@ -79,11 +79,11 @@ namespace Obtanix.Automation
                 return baudRateMode;
             }
             
-            foreach (string baudRateMode1 in Enum.GetNames(typeof(BaudRateMode)))
+            foreach (string baudRateName in Enum.GetNames(typeof(BaudRateMode)))
             {
-                if (baudRateMode1.Contains(baudRate))
+                if (baudRateName.Contains(baudRate))
                 {
-                    baudRateMode = (BaudRateMode) Enum.Parse(typeof (BaudRateMode), baudRateMode1);
+                    baudRateMode = (BaudRateMode) Enum.Parse(typeof (BaudRateMode), baudRateName);
                     break;
                 }
             }

@@ -405,14 +405,14 @@ namespace Obtanix.Automation
         /// </summary>
         private T2[] ReadValues<T1, T2>(T1 values, int expectedCount) where T1 : ICollection where T2 : IValue
         {
-            List<T2> v = new List<T2>();
+            List<T2> result = new List<T2>();
             int countFound = 0;
             if (values != null)
             {
                 // The collection must also be an IEnumerable<T2>. Otherwise the "as" yields null
                 // and the List constructor throws.
-                v = new List<T2>(values as IEnumerable<T2>);
-                countFound = v.Count;
+                result = new List<T2>(values as IEnumerable<T2>);
+                countFound = result.Count;
             }
             if (countFound < expectedCount)
             {
@@ -421,11 +421,10 @@ namespace Obtanix.Automation
                     // Every padding entry gets the same ErrorStatus, read at the moment the call
                     // returns. For example, with 5 names and 3 values read, entries 4 and 5 carry
                     // "User cancelled." if the tray cancel was used.
-                    T2 v2 = (T2)Activator.CreateInstance(typeof(T2), DateTime.Now, ErrorStatus, null);
-                    v.Add(v2);
+                    result.Add((T2)Activator.CreateInstance(typeof(T2), DateTime.Now, ErrorStatus, null));
                 }
             }
-            return v.ToArray();
+            return result.ToArray();
         }
 
         /// <summary>
@@ -675,20 +674,20 @@ namespace Obtanix.Automation
         /// </summary>
         private string[] GetErrorMessages(ValueWriter valueWriter, int expectedCount)
         {
-            List<string> e = new List<string>(); int countFound = 0;
+            List<string> errorMessages = new List<string>(); int countFound = 0;
             if (valueWriter != null)
             {
-                e = new List<string>(valueWriter.ErrorMessages);
-                countFound = e.Count;
+                errorMessages = new List<string>(valueWriter.ErrorMessages);
+                countFound = errorMessages.Count;
             }
             if (countFound < expectedCount)
             {
                 for (int x = countFound; x < expectedCount; x++)
                 {
-                    e.Add(ErrorStatus);
+                    errorMessages.Add(ErrorStatus);
                 }
             }
-            return e.ToArray();
+            return errorMessages.ToArray();
         }
 
         /// <summary>
