@@ -100,11 +100,10 @@ namespace Obtanix.Automation
             // The array map takes the second constructor slot. The other maps are required
             // arguments and are left empty.
             Dictionary<ParameterName, object> nulldict = new Dictionary<ParameterName, object>(); // Maps not used for array write.
-            DeviceSettings deviceSettings = new DeviceSettings(parameterDocument, nulldict, parameters,
-                                                              nulldict, nulldict, nulldict, parameterDocument.SidDocument,
-                                                              new SettingsSaver(parameters.Values, new ArrayList(), new ArrayList(), new ArrayList(), new ArrayList(),
-                                                                    parameterDocument.Session, applicationProtocolFactory));
-            return deviceSettings;
+            return new DeviceSettings(parameterDocument, nulldict, parameters,
+                                      nulldict, nulldict, nulldict, parameterDocument.SidDocument,
+                                      new SettingsSaver(parameters.Values, new ArrayList(), new ArrayList(), new ArrayList(), new ArrayList(),
+                                            parameterDocument.Session, applicationProtocolFactory));
         }
     }
 }

@@ -163,11 +163,10 @@ namespace Obtanix.Automation
             // Scalar parameters take the first map slot. The other maps are required arguments and
             // are left empty.
             Dictionary<ParameterName, object> nulldict = new Dictionary<ParameterName, object>(); // Maps not used for write.
-            DeviceSettings deviceSettings = new DeviceSettings(parameterDocument, parameters, nulldict,
-                                                              nulldict, nulldict, nulldict, parameterDocument.SidDocument,
-                                                              new SettingsSaver(parameters.Values, new ArrayList(), new ArrayList(), new ArrayList(), new ArrayList(),
-                                                                    parameterDocument.Session, applicationProtocolFactory));
-            return deviceSettings;
+            return new DeviceSettings(parameterDocument, parameters, nulldict,
+                                      nulldict, nulldict, nulldict, parameterDocument.SidDocument,
+                                      new SettingsSaver(parameters.Values, new ArrayList(), new ArrayList(), new ArrayList(), new ArrayList(),
+                                            parameterDocument.Session, applicationProtocolFactory));
         }
     }
 }

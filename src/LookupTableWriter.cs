@@ -152,14 +152,12 @@ namespace Obtanix.Automation
             // One empty dictionary is shared by all the other parameter kinds, so only lookup
             // tables are written.
             var cascadeParams = new Dictionary<ParameterName, object>();
-            var deviceSettings = new DeviceSettings(parameterDocument, 
+            return new DeviceSettings(parameterDocument, 
                 cascadeParams, cascadeParams, parameters, cascadeParams, 
                 cascadeParams, parameterDocument.SidDocument,
                 new SettingsSaver(new System.Collections.ArrayList(),new System.Collections.ArrayList(),
                     parameters.Values, new System.Collections.ArrayList(), new System.Collections.ArrayList(), 
                     parameterDocument.Session, applicationProtocolFactory));
-
-            return deviceSettings;
         }
     }
 }

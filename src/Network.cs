@@ -133,9 +133,7 @@ namespace Obtanix.Automation
 
         protected Session CreateSession(string deviceId, string sidPath, string networkName, object securityCredentials)
         {
-            ISidDocumentProvider sidProvider; 
-            sidProvider = GetSidProvider(sidPath); 
-            return CreateSession(deviceId, sidProvider, networkName, securityCredentials);
+            return CreateSession(deviceId, GetSidProvider(sidPath), networkName, securityCredentials);
         }
 
         protected Session CreateSession(string deviceId, ISidDocumentProvider sidProvider, string networkName, object securityCredentials)

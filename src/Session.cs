@@ -1164,8 +1164,7 @@ namespace Obtanix.Automation
                 index = message.IndexOf('-') + 2;
                 remaining -= index;
             }
-            string text = message.Substring(index, Math.Min(remaining, MaxNotifyIconTextLength));
-            _notifyIcon.Text = text;
+            _notifyIcon.Text = message.Substring(index, Math.Min(remaining, MaxNotifyIconTextLength));
         }
 
         /// <summary>

@@ -173,8 +173,6 @@ namespace Obtanix.Automation
         /// </summary>
         private bool IsCompatibleProgrammingFile(Func<uint, string> getSidIdentifier, out string error)
         {
-            string programmingFileIdentifier;
-
             var sidAddress = _sidDocument.IdentifierAddress;
             if(!sidAddress.HasValue)
             {
@@ -182,7 +180,7 @@ namespace Obtanix.Automation
                 return false;
             }
 
-            programmingFileIdentifier = getSidIdentifier(_sidDocument.IdentifierAddress.Value);
+            var programmingFileIdentifier = getSidIdentifier(_sidDocument.IdentifierAddress.Value);
             error = _sidDocument.Identifier.ToString().Equals(programmingFileIdentifier)
                  ? null
                  : "Programming file SID identifier (" + programmingFileIdentifier + ") does not match SID (" + _sidDocument.Identifier +

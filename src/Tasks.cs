@@ -92,10 +92,9 @@ namespace Obtanix.Automation
             // The network is created here and handed to the session, so its lifetime is tied to
             // the session through the Disposed callback below.
             SerialNetwork network = CreateSerialNetwork(networkName, SerialBaudRate.AutoDetection);
-            Session session;
             try
             {
-                session = network.CreateServlinkSession(sidLocation, password, securityLevel);
+                Session session = network.CreateServlinkSession(sidLocation, password, securityLevel);
                 // Disposing the session also disposes the serial network it was created on;
                 // callers only need to dispose the returned session.
                 session.Disposed = delegate(Session s)
