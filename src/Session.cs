@@ -62,7 +62,7 @@ namespace Obtanix.Automation
             _notifyIcon = new NotifyIcon();
             _notifyIcon.Icon = Obtanix.Automation.Properties.Resources.ToolKit;
             _notifyIcon.Visible = true;
-            SetNotificationText("ToolKit Automation - " + ConnectingText);
+            SetNotificationText(DefaultMessage + " - " + ConnectingText);
             ResetContextMenu();
             SetupThreadBlocker();
             _network = network;
@@ -1095,7 +1095,7 @@ namespace Obtanix.Automation
 
         private void SetupNotifyIcon(string message)
         {
-            SetNotificationText("ToolKit Automation - " + message);
+            SetNotificationText(DefaultMessage + " - " + message);
             // The single Cancel item is renamed for each operation, for example "&Cancel Reading
             // Values".
             _cancelContextMenu.MenuItems[0].Text = "&Cancel " + message;
@@ -1135,7 +1135,7 @@ namespace Obtanix.Automation
             Trace(exception.Message);
             Exception = exception;
             ResetContextMenu();
-            string msg = "ToolKit Automation - Error: ";
+            string msg = DefaultMessage + " - Error: ";
             if (exception.InnerException != null)
             {
                 msg += " " + exception.InnerException.Message;
