@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obtanix.Automation.Tests
 {
-    /// <summary>Job 20: settings files made, edited, saved and opened without a control.</summary>
+    /// <summary>Settings files made, edited, saved and opened without a control.</summary>
     public class OfflineSettingsTests
     {
         private static readonly string Sid = TestBench.Data("Pump.sid");

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Obtanix.Automation.Tests
 {
-    /// <summary>Jobs 11-14 and the deprecated settings tasks of job 17, on bench devices.</summary>
+    /// <summary>Saving to nonvolatile memory, loading, saving and comparing settings, and the deprecated settings tasks, on bench devices.</summary>
     public class SettingsTests
     {
         private static readonly string Sid = TestBench.Data("Pump.sid");
